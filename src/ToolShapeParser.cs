@@ -377,7 +377,7 @@ namespace GalviDex.ShapeLibrary
                     GEOEntity horizontal = GEOEntity.NewShankLine();
                     horizontal.startPoint = new Point(this.Shaft.StartGeo.p1x, 0);
                     horizontal.endPoint = this.Shaft.StartGeo.startPoint;
-                    this.Shaft.Add(horizontal);
+                    this.Shaft.Insert(0, horizontal);
                 }
             }
         }
@@ -730,10 +730,10 @@ namespace GalviDex.ShapeLibrary
                         else if (ge.p1y <= previous.p1y && ge.p2y >= previous.p1y)
                         {
                             ge.p1y = previous.p1y;
-                            if (Cutter.Contains(ge))
-                                cutterToRemove.Add(ge);
+                            if (Cutter.Contains(previous))
+                                cutterToRemove.Add(previous);
                             else
-                                shaftToRemove.Add(ge);
+                                shaftToRemove.Add(previous);
                         }
                     }
                 }
