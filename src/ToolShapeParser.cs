@@ -28,7 +28,7 @@ namespace GalviDex.ShapeLibrary
         }
         public ToolShapeParser(string filePath)
         {
-            StreamReader sReader = File.OpenText(filePath);
+            using StreamReader sReader = File.OpenText(filePath);
             List<string> elements = new List<string>();
             this.Cutter = new CutGeoList();
             this.Holder = new List<GEOEntity>();
@@ -562,12 +562,11 @@ namespace GalviDex.ShapeLibrary
             }
             toRemove.ForEach(r => Geos.Remove(r));
             toRemove.Clear();
+            previous = null;
 
             // Überlappende senkrechte Geometrien werden in den Vorgänger bzw. Nachfolger zusammengefasst.
             foreach (GEOEntity ge in Geos)
             {
-                // previous still holds the last entity from the first loop, so the first element
-                // is compared with it.
                 if (previous != null)
                 {
                     // Neighbouring vertical segments that reverse direction and overlap in y are

@@ -71,7 +71,9 @@ namespace GalviDex.ShapeLibrary.Tests
         {
             Assert.Throws<IndexOutOfRangeException>(() => new ToolShapeParser(WriteTool("TYPE=1 ISCUT=1 P1X ENDEntity")));
             Assert.Throws<KeyNotFoundException>(() => new ToolShapeParser(WriteTool("ISCUT=1 P1X=1 ENDEntity")));
-            Assert.Throws<KeyNotFoundException>(() => new ToolShapeParser(WriteTool("TYPE=1 P1X=1 ENDEntity")));
+            string path = WriteTool("TYPE=1 P1X=1 ENDEntity");
+            Assert.Throws<KeyNotFoundException>(() => new ToolShapeParser(path));
+            File.Open(path, FileMode.Open, FileAccess.ReadWrite, FileShare.None).Dispose();
         }
 
         [Fact]
@@ -195,6 +197,11 @@ namespace GalviDex.ShapeLibrary.Tests
             new ToolShapeParser(new List<GEOEntity>()).RemoveOverlayingGeos(geos);
 
             Assert.Equal(new[] { "shank (30,0)-(30,2)", "shank (30,2)-(20,2)", "shank (20,2)-(20,1)" }, geos.Select(Seg));
+
+            // the reverse pair at the end goes; the first segment stays as it is
+            geos = new List<GEOEntity> { L(S, 30, 5, 30, 2), L(S, 30, 2, 20, 2), L(S, 20, 2, 30, 5), L(S, 30, 5, 30, 0), L(S, 30, 0, 30, 5) };
+            new ToolShapeParser(new List<GEOEntity>()).RemoveOverlayingGeos(geos);
+            Assert.Equal(new[] { "shank (30,5)-(30,2)", "shank (30,2)-(20,2)", "shank (20,2)-(30,5)" }, geos.Select(Seg));
         }
 
 #pragma warning disable CS0618
