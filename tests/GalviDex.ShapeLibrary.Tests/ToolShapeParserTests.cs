@@ -51,7 +51,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J1_ReadsToolFileIntoGroups()
+        public void ReadsToolFileIntoGroups()
         {
             FileParser parser = new FileParser(WriteTool(
                 "TYPE=1 ISCUT=1 P1X=50 P1Y=1e-06 P2X=50 P2Y=5 ENDEntity " +
@@ -67,7 +67,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J1_MalformedToolFileThrows()
+        public void MalformedToolFileThrows()
         {
             Assert.Throws<IndexOutOfRangeException>(() => new ToolShapeParser(WriteTool("TYPE=1 ISCUT=1 P1X ENDEntity")));
             Assert.Throws<KeyNotFoundException>(() => new ToolShapeParser(WriteTool("ISCUT=1 P1X=1 ENDEntity")));
@@ -77,7 +77,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J2_ListConstructorSortsByIsCut()
+        public void ListConstructorSortsByIsCut()
         {
             List<GEOEntity> tool = OneCutterTool();
             ToolShapeParser parser = new ToolShapeParser(tool);
@@ -88,7 +88,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J3_IsNonCuttingOnceClosed()
+        public void IsNonCuttingOnceClosed()
         {
             ToolShapeParser parser = new ToolShapeParser(OneCutterTool());
 
@@ -98,7 +98,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J4_OneCutterIsClosedAndCached()
+        public void OneCutterIsClosedAndCached()
         {
             ToolShapeParser parser = new ToolShapeParser(OneCutterTool());
             List<GEOEntity> shape = parser.CalculateNonCuttingShape();
@@ -110,7 +110,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J4_TwoCuttersPassTheShankOnItsOuterSide()
+        public void TwoCuttersPassTheShankOnItsOuterSide()
         {
             ToolShapeParser parser = new ToolShapeParser(TwoCutterTool());
             parser.CalculateNonCuttingShape();
@@ -124,7 +124,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J4_NoCutterGetsShaftStartLine()
+        public void NoCutterGetsShaftStartLine()
         {
             ToolShapeParser parser = new ToolShapeParser(OneCutterTool().Skip(2).ToList());
 
@@ -134,7 +134,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J4_CutterEndingRightOfItsStartMovesTheFootAlongTheLine()
+        public void CutterEndingRightOfItsStartMovesTheFootAlongTheLine()
         {
             // the worked example: end (10,2), start (4,6), tolerantX 0.6 gives the foot at x ≈ 13.3
             ToolShapeParser parser = new ToolShapeParser(new List<GEOEntity> { L(C, 4, 6, 10, 2) });
@@ -144,7 +144,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J5_ContinuousShapeOfOneAndTwoCutters()
+        public void ContinuousShapeOfOneAndTwoCutters()
         {
             foreach (List<GEOEntity> tool in new[] { OneCutterTool(), TwoCutterTool() })
             {
@@ -162,13 +162,13 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J5_NullWhenNotClosedToTheAxis()
+        public void NullWhenNotClosedToTheAxis()
         {
             Assert.Null(new ToolShapeParser(OneCutterTool()).CreateContinuousShape());
         }
 
         [Fact]
-        public void J6_CombineLinesMergesChainedLines()
+        public void CombineLinesMergesChainedLines()
         {
             ToolShapeParser parser = new ToolShapeParser(new List<GEOEntity> { L(C, 50, 5, 40, 5), L(C, 40, 5, 30, 5),
                 L(S, 30, 5, 30, 4), L(S, 30, 4, 30, 2), L(H, 10, 4, 10, 15) });
@@ -179,7 +179,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J7_StraightenHolderGroove()
+        public void StraightenHolderGroove()
         {
             ToolShapeParser parser = new ToolShapeParser(new List<GEOEntity> { L(H, 10, 4, 10, 15), L(H, 10, 15, 6, 15),
                 L(H, 6, 15, 6, 12), L(H, 6, 12, 3, 12), L(H, 3, 12, 0, 12), L(H, 0, 12, 0, 0) });
@@ -190,7 +190,7 @@ namespace GalviDex.ShapeLibrary.Tests
         }
 
         [Fact]
-        public void J8_RemoveOverlayingGeos()
+        public void RemoveOverlayingGeos()
         {
             List<GEOEntity> geos = new List<GEOEntity> { L(S, 30, 0, 30, 5), L(S, 30, 5, 30, 2), L(S, 30, 2, 20, 2),
                 L(S, 20, 2, 10, 2), L(S, 10, 2, 20, 2), L(S, 20, 2, 20, 1) };
@@ -206,7 +206,7 @@ namespace GalviDex.ShapeLibrary.Tests
 
 #pragma warning disable CS0618
         [Fact]
-        public void J8_ObsoleteRemoveOverlayingLinesOverAllGroups()
+        public void ObsoleteRemoveOverlayingLinesOverAllGroups()
         {
             ToolShapeParser parser = new ToolShapeParser(new List<GEOEntity> { L(C, 50, 0, 50, 5), L(C, 50, 5, 30, 5),
                 L(C, 30, 5, 50, 5), L(S, 30, 5, 30, 2), L(S, 30, 2, 30, 6), L(H, 10, 4, 10, 15), L(H, 10, 15, 10, 4) });
@@ -219,7 +219,7 @@ namespace GalviDex.ShapeLibrary.Tests
 #pragma warning restore CS0618
 
         [Fact]
-        public void J9_CorrectAllNegativeY()
+        public void CorrectAllNegativeY()
         {
             ToolShapeParser parser = new ToolShapeParser(new List<GEOEntity> { L(C, 50, -1, 50, 5), L(S, 30, 5, 30, -2), L(H, 0, -3, 0, -4) });
             parser.CorrectAllNegativeY();
