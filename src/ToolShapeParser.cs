@@ -170,10 +170,9 @@ namespace GalviDex.ShapeLibrary
                             // to the last cutter's end, and at least 1e-06. For example, 10 and 4
                             // give 5.4, so the closing line starts at x = 9.4 on the axis.
                             double deltaX = Math.Max((cutter.EndGeo.p2x - firstCutter.StartGeo.p1x) * -1 * 0.9, 1e-06);
-                            GEOEntity tempp = firstCutter.StartGeo;
                             GEOEntity firstLine = GEOEntity.NewCuttingLine();
                             firstLine.startPoint = new Point(cutter.EndGeo.p2x + deltaX, 0);
-                            firstLine.endPoint = tempp.startPoint;
+                            firstLine.endPoint = firstCutter.StartGeo.startPoint;
                             cutGeoList.Insert(0, firstLine);
                         }
                         CutGeoList cut = ShapeGroups[i] as CutGeoList;
@@ -255,7 +254,6 @@ namespace GalviDex.ShapeLibrary
                             // lastGeo2 is null and StartGeo throws.
                             lastGeo2 = ShapeGroups[i + 1] as ShankGeoList;
                             junction2 = lastGeo2.StartGeo;
-                            GEOEntity gEnd = firstGeo.EndGeo;
                             shankGeoList.AddRange(firstGeo);
 
                             junction = GEOEntity.NewShankLine();
@@ -839,8 +837,8 @@ namespace GalviDex.ShapeLibrary
                 // overlap or touch, any further polygons are ignored.
                 foreach (IntPoint p in union[0])
                 {
-                    if (p.Y <= 0 && p.X > ((double)minX).RoundAndFactor()
-                        && p.X < ((double)maxX).RoundAndFactor())
+                    if (p.Y <= 0 && p.X > minX.RoundAndFactor()
+                        && p.X < maxX.RoundAndFactor())
                     {
                         listMinY1.Add(p);            
                     }
@@ -851,8 +849,7 @@ namespace GalviDex.ShapeLibrary
                 points = new List<Point>();
                 foreach (IntPoint p in union[0])
                 {
-                    Point pOY = new Point(p.X / ClipperExtensions.ToIntFactor.ToDouble(), p.Y / ClipperExtensions.ToIntFactor.ToDouble());
-                    points.Add(pOY);
+                    points.Add(new Point(p.X / ClipperExtensions.ToIntFactor.ToDouble(), p.Y / ClipperExtensions.ToIntFactor.ToDouble()));
                 }
                 // The merged outline is rotated to start at the axis point with x equal to maxX.
                 // If no point matches, FindIndex returns -1, GetRange throws, and the catch
@@ -927,10 +924,10 @@ namespace GalviDex.ShapeLibrary
             {
                 foreach (GEOEntity g in newCutter)
                 {
-                    test.Add(new IntPoint(((double)g.p1x).RoundAndFactor(), ((double)g.p1y).RoundAndFactor()));
+                    test.Add(new IntPoint(g.p1x.RoundAndFactor(), g.p1y.RoundAndFactor()));
                 }
-                test.Add(new IntPoint(((double)newCutter.GetLast().p2x).RoundAndFactor(),
-                                            ((double)newCutter.GetLast().p2y).RoundAndFactor()));
+                test.Add(new IntPoint(newCutter.GetLast().p2x.RoundAndFactor(),
+                                            newCutter.GetLast().p2y.RoundAndFactor()));
                 clip.Add(test);
             }
         }
