@@ -221,11 +221,11 @@ namespace GalviDex.ShapeLibrary
 
                 #region Shaft
 
-                ShankGeoList firstGeo = null;
-                ShankGeoList lastGeo2 = null;
+                ShankGeoList shankBefore = null;
+                ShankGeoList shankAfter = null;
 
                 ShankGeoList shankGeoList = new ShankGeoList();
-                GEOEntity junction2 = new GEOEntity();
+                GEOEntity shankAfterStart = new GEOEntity();
 
                 GEOEntity entity = new GEOEntity();
                 // In the shaft pass, a cutter with no group before it gets a vertical shank line
@@ -239,22 +239,22 @@ namespace GalviDex.ShapeLibrary
 
                         if (!ShapeGroups.ContainsKey(i - 1))
                         {
-                            firstGeo = new ShankGeoList();
+                            shankBefore = new ShankGeoList();
                             GEOEntity firstLine = GEOEntity.NewShankLine();
                             firstLine.startPoint = new Point(ShapeGroups[i].EndGeo.p2x, 0);
                             firstLine.endPoint = ShapeGroups[i].EndGeo.endPoint;
-                            firstGeo.Add(firstLine);
+                            shankBefore.Add(firstLine);
 
-                            shankGeoList.AddRange(firstGeo);
+                            shankGeoList.AddRange(shankBefore);
                         }
                         else
                         {
-                            firstGeo = ShapeGroups[i - 1] as ShankGeoList;
+                            shankBefore = ShapeGroups[i - 1] as ShankGeoList;
                             // This needs a shank group after the cutter. If there is none,
-                            // lastGeo2 is null and StartGeo throws.
-                            lastGeo2 = ShapeGroups[i + 1] as ShankGeoList;
-                            junction2 = lastGeo2.StartGeo;
-                            shankGeoList.AddRange(firstGeo);
+                            // shankAfter is null and StartGeo throws.
+                            shankAfter = ShapeGroups[i + 1] as ShankGeoList;
+                            shankAfterStart = shankAfter.StartGeo;
+                            shankGeoList.AddRange(shankBefore);
 
                             junction = GEOEntity.NewShankLine();
                             junction.startPoint = shankGeoList.EndGeo.endPoint;
@@ -265,14 +265,14 @@ namespace GalviDex.ShapeLibrary
 
                             entity = GEOEntity.NewShankLine();
                             entity.startPoint = junction.endPoint;
-                            entity.endPoint = junction2.startPoint;
+                            entity.endPoint = shankAfterStart.startPoint;
                             shankGeoList.Add(entity);
                             i++;
                         }
                     }
                 }
-                if (lastGeo2 != null)
-                    shankGeoList.AddRange(lastGeo2);
+                if (shankAfter != null)
+                    shankGeoList.AddRange(shankAfter);
                 this.Shaft = shankGeoList;
                 #endregion
             }
@@ -296,9 +296,9 @@ namespace GalviDex.ShapeLibrary
                 GEOEntity last = cutter.EndGeo;
                 GEOEntity first = cutter.StartGeo;
 
-                GEOEntity entity = GEOEntity.NewCuttingLine();
-                entity.startPoint = last.endPoint;
-                entity.endPoint = new Point(last.p2x, 0);
+                GEOEntity footLine = GEOEntity.NewCuttingLine();
+                footLine.startPoint = last.endPoint;
+                footLine.endPoint = new Point(last.p2x, 0);
 
                 // If the cutter ends to the right of where it starts, the closing foot moves left
                 // to where the line from the end point to a point tolerantX left of the start
@@ -309,48 +309,48 @@ namespace GalviDex.ShapeLibrary
                 {
                     double lastToFirstLineDX = (last.endPoint.x - (first.startPoint.x - tolerantX));
                     double lastToFirstLineSlope = (last.endPoint.y - first.startPoint.y) / lastToFirstLineDX;
-                    entity.p2x -= last.endPoint.y / lastToFirstLineSlope;
+                    footLine.p2x -= last.endPoint.y / lastToFirstLineSlope;
                 }
                 else if (first.startPoint.x <= last.endPoint.x + tolerantX)
                 {
                     // Otherwise the foot moves 1.1 × tolerantX to the left.
-                    entity.p2x -= tolerantX + tolerantX / 10;
+                    footLine.p2x -= tolerantX + tolerantX / 10;
                 }
-                cutter.Insert(cutter.Count, entity);
+                cutter.Insert(cutter.Count, footLine);
 
                 ShankGeoList shank = new ShankGeoList();
                 if (shankGroup1 != null)
                 {
-                    GEOEntity entity2 = GEOEntity.NewCuttingLine();
-                    entity2.startPoint = new Point(entity.p2x + tolerantX, 0);
-                    entity2.endPoint = first.startPoint;
-                    cutter.Insert(0, entity2);
+                    GEOEntity startLine = GEOEntity.NewCuttingLine();
+                    startLine.startPoint = new Point(footLine.p2x + tolerantX, 0);
+                    startLine.endPoint = first.startPoint;
+                    cutter.Insert(0, startLine);
 
                     shank.AddRange(shankGroup1);
 
-                    GEOEntity entity3 = GEOEntity.NewShankLine();
-                    entity3.startPoint = shank.EndGeo.endPoint;
+                    GEOEntity shankDown = GEOEntity.NewShankLine();
+                    shankDown.startPoint = shank.EndGeo.endPoint;
                     // Shank lines run 0.001 above the cutter's axis lines so the two outlines stay
                     // apart.
-                    entity3.endPoint = new Point(entity2.p1x, entity2.p1y + 0.001);
-                    shank.Add(entity3);
+                    shankDown.endPoint = new Point(startLine.p1x, startLine.p1y + 0.001);
+                    shank.Add(shankDown);
 
-                    GEOEntity entity4 = GEOEntity.NewShankLine();
-                    entity4.startPoint = new Point(entity3.p2x, 0.001);
-                    entity4.endPoint = new Point(entity.p2x, 0.001);
-                    shank.Add(entity4);
+                    GEOEntity shankAlongAxis = GEOEntity.NewShankLine();
+                    shankAlongAxis.startPoint = new Point(shankDown.p2x, 0.001);
+                    shankAlongAxis.endPoint = new Point(footLine.p2x, 0.001);
+                    shank.Add(shankAlongAxis);
 
-                    GEOEntity entity5 = GEOEntity.NewShankLine();
-                    entity5.startPoint = new Point(entity.p2x, entity.p2y + 0.001);
-                    entity5.endPoint = entity.startPoint;
-                    shank.Add(entity5);
+                    GEOEntity shankUp = GEOEntity.NewShankLine();
+                    shankUp.startPoint = new Point(footLine.p2x, footLine.p2y + 0.001);
+                    shankUp.endPoint = footLine.startPoint;
+                    shank.Add(shankUp);
                 }
                 else if (shankGroup2 != null)
                 {
-                    GEOEntity entity6 = GEOEntity.NewShankLine();
-                    entity6.startPoint = entity.endPoint;
-                    entity6.endPoint = shankGroup2.StartGeo.startPoint;
-                    shank.Add(entity6);
+                    GEOEntity toShank = GEOEntity.NewShankLine();
+                    toShank.startPoint = footLine.endPoint;
+                    toShank.endPoint = shankGroup2.StartGeo.startPoint;
+                    shank.Add(toShank);
                 }
                 else if(Holder.Count > 0) // insert adapter line to connect cutter with holder
                 {
