@@ -799,11 +799,11 @@ namespace GalviDex.ShapeLibrary
         {
             try
             {
-                List<List<IntPoint>> subj = new List<List<IntPoint>>();
+                List<List<IntPoint>> shaftHolderPaths = new List<List<IntPoint>>();
 
-                GetPath(subj, this.ShaftHolder);
-                List<List<IntPoint>> clip = new List<List<IntPoint>>();
-                GetPath(clip, this.Cutter);
+                GetPath(shaftHolderPaths, this.ShaftHolder);
+                List<List<IntPoint>> cutterPaths = new List<List<IntPoint>>();
+                GetPath(cutterPaths, this.Cutter);
 
                 // Max throws on an empty sequence, so at least one cutter segment and one
                 // shaft/holder segment must start on the x axis. Otherwise the catch returns null.
@@ -818,20 +818,20 @@ namespace GalviDex.ShapeLibrary
                 List<Point> points = new List<Point>();
 
                 List<List<IntPoint>> union = new List<List<IntPoint>>();
-                Clipper cc = new Clipper(0)
+                Clipper clipper = new Clipper(0)
                 {
                     StrictlySimple = false,
                     PreserveCollinear = true
                 };
-                cc.Clear();
+                clipper.Clear();
                 // The shaft/holder path goes in as clip and the cutter as subject. For a union
                 // with NonZero fill on both, this order does not change the result.
-                cc.AddPaths(subj, PolyType.ptClip, true);
-                cc.AddPaths(clip, PolyType.ptSubject, true);
-                cc.Execute(ClipType.ctUnion, union, PolyFillType.pftNonZero,
+                clipper.AddPaths(shaftHolderPaths, PolyType.ptClip, true);
+                clipper.AddPaths(cutterPaths, PolyType.ptSubject, true);
+                clipper.Execute(ClipType.ctUnion, union, PolyFillType.pftNonZero,
                     PolyFillType.pftNonZero);
                 // Kurven mit zu geringer x absolute auslassen.
-                List<IntPoint> listMinY1 = new List<IntPoint>();
+                List<IntPoint> axisPoints = new List<IntPoint>();
 
                 // Only the first union polygon is used. If the cutter and shaft/holder do not
                 // overlap or touch, any further polygons are ignored.
@@ -840,11 +840,11 @@ namespace GalviDex.ShapeLibrary
                     if (p.Y <= 0 && p.X > minX.RoundAndFactor()
                         && p.X < maxX.RoundAndFactor())
                     {
-                        listMinY1.Add(p);            
+                        axisPoints.Add(p);            
                     }
                 }
-                listMinY1 = listMinY1.OrderBy(u => u.X).ToList();
-                listMinY1.ForEach(t => union[0].Remove(t));
+                axisPoints = axisPoints.OrderBy(u => u.X).ToList();
+                axisPoints.ForEach(t => union[0].Remove(t));
 
                 points = new List<Point>();
                 foreach (IntPoint p in union[0])
@@ -916,19 +916,19 @@ namespace GalviDex.ShapeLibrary
         /// The path is each segment's start point plus the last segment's end point, so segments
         /// must already be joined end to start. An empty list leaves the target with no path.
         /// </summary>
-        private void GetPath(List<List<IntPoint>> clip, List<GEOEntity> newCutter)
+        private void GetPath(List<List<IntPoint>> paths, List<GEOEntity> geos)
         {
-            clip.Clear();
-            List<IntPoint> test = new List<IntPoint>();
-            if (newCutter.Count > 0)
+            paths.Clear();
+            List<IntPoint> path = new List<IntPoint>();
+            if (geos.Count > 0)
             {
-                foreach (GEOEntity g in newCutter)
+                foreach (GEOEntity g in geos)
                 {
-                    test.Add(new IntPoint(g.p1x.RoundAndFactor(), g.p1y.RoundAndFactor()));
+                    path.Add(new IntPoint(g.p1x.RoundAndFactor(), g.p1y.RoundAndFactor()));
                 }
-                test.Add(new IntPoint(newCutter.GetLast().p2x.RoundAndFactor(),
-                                            newCutter.GetLast().p2y.RoundAndFactor()));
-                clip.Add(test);
+                path.Add(new IntPoint(geos.GetLast().p2x.RoundAndFactor(),
+                                            geos.GetLast().p2y.RoundAndFactor()));
+                paths.Add(path);
             }
         }
         protected class NonCuttingGeometry : Dictionary<int, GeoList>
