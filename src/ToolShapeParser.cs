@@ -1002,7 +1002,7 @@ namespace GalviDex.ShapeLibrary
         {
             protected GeoList() { }
             /// <summary>
-            /// This value is never set in the shown code and stays 0.
+            /// This value is never set and stays 0.
             /// </summary>
             public int IsCut { get; private set; }
             public bool IsHorizontalLine
