@@ -987,14 +987,14 @@ namespace GalviDex.ShapeLibrary
             {
                 get
                 {
-                    List<ShankGeoList> cutShapeGroups = new List<ShankGeoList>();
+                    List<ShankGeoList> shankShapeGroups = new List<ShankGeoList>();
                     foreach (GeoList geoL in this.Values)
                     {
                         if (geoL is ShankGeoList)
-                            cutShapeGroups.Add(geoL as ShankGeoList);
+                            shankShapeGroups.Add(geoL as ShankGeoList);
 
                     }
-                    return cutShapeGroups;
+                    return shankShapeGroups;
                 }
             }
         }
