@@ -225,7 +225,6 @@ namespace GalviDex.ShapeLibrary
                 ShankGeoList shankAfter = null;
 
                 ShankGeoList shankGeoList = new ShankGeoList();
-                GEOEntity shankAfterStart = new GEOEntity();
 
                 GEOEntity entity = new GEOEntity();
                 // In the shaft pass, a cutter with no group before it gets a vertical shank line
@@ -253,7 +252,6 @@ namespace GalviDex.ShapeLibrary
                             // This needs a shank group after the cutter. If there is none,
                             // shankAfter is null and StartGeo throws.
                             shankAfter = ShapeGroups[i + 1] as ShankGeoList;
-                            shankAfterStart = shankAfter.StartGeo;
                             shankGeoList.AddRange(shankBefore);
 
                             junction = GEOEntity.NewShankLine();
@@ -265,7 +263,7 @@ namespace GalviDex.ShapeLibrary
 
                             entity = GEOEntity.NewShankLine();
                             entity.startPoint = junction.endPoint;
-                            entity.endPoint = shankAfterStart.startPoint;
+                            entity.endPoint = shankAfter.StartGeo.startPoint;
                             shankGeoList.Add(entity);
                             i++;
                         }
